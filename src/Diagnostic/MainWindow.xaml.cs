@@ -537,10 +537,15 @@ namespace SelleDex.Diagnostic
                 if (!noFix)
                 {
                     // The order matters: the DLLs are unblocked before the load variables are
-                    // relaxed, and both finish before the report is built, so fixesApplied lists
-                    // what actually changed.
+                    // relaxed, and the migration to Program Files runs before the duplicate
+                    // cleanup, because the bundle list is not refreshed between steps and the
+                    // cleanup could otherwise delete the copy the migration copies from. All of
+                    // them finish before the report is built, so fixesApplied lists what actually
+                    // changed.
                     await Step("Déblocage des DLL (Mark-of-the-Web)", 35, () => fixes.AddRange(FixMotW()));
                     await Step("Correction des variables APPAUTOLOAD / SECURELOAD", 60, () => fixes.AddRange(FixSecureLoad()));
+                    await Step("Migration des bundles vers Program Files", 67, () => fixes.AddRange(FixMoveToProgramFiles()));
+                    await Step("Suppression des bundles dupliqués", 74, () => fixes.AddRange(FixDuplicateBundles()));
                     await Step("Vérification des emplacements approuvés (lecture seule)", 80, () => { });
                 }
                 await Step("Préparation du rapport", 92);
@@ -592,7 +597,7 @@ namespace SelleDex.Diagnostic
             // them, not when the method is called.
             if (action != null) await Task.Run(action);
             // A fixed pause after every step keeps each label visible; the whole run with repairs
-            // adds about 1.3 seconds of delay.
+            // adds about 2 seconds of delay.
             await Task.Delay(220);
         }
 
@@ -631,20 +636,20 @@ namespace SelleDex.Diagnostic
                 {
                     // Deleting the ":Zone.Identifier" alternate data stream clears the
                     // downloaded-file mark on the DLL. DeleteFile reports failure through its
-                    // return value, not an exception, so count rises for every DLL visited,
-                    // including ones that had no such stream.
-                    try { DeleteAlternateDataStream(dll + ":Zone.Identifier"); count++; }
+                    // return value, not an exception, so count rises only for the DLLs whose
+                    // stream was deleted, not for ones that had no such stream.
+                    try { if (DeleteAlternateDataStream(dll + ":Zone.Identifier")) count++; }
                     catch { }
                 }
             }
-            // Yields nothing when no DLL was found, so the fixes list and the restart notice are
-            // not affected by an empty bundle set.
+            // Yields nothing when no stream was deleted, so the fixes list and the restart notice
+            // are not affected when nothing was unblocked.
             if (count > 0) yield return $"DLL débloquées (MotW) : {count}";
         }
 
-        private static void DeleteAlternateDataStream(string adsPath)
+        private static bool DeleteAlternateDataStream(string adsPath)
         {
-            DeleteFile(adsPath);
+            return DeleteFile(adsPath);
         }
 
         [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
