@@ -336,8 +336,9 @@ namespace SelleDex
                 Value    = true
             };
             selTrigger.Setters.Add(new Setter(Control.BackgroundProperty, Br(Tool.BgLight)));
-            // Selected text is white even in the light theme, where BgLight is a pale grey.
-            selTrigger.Setters.Add(new Setter(Control.ForegroundProperty, Br(Colors.White)));
+            // Selected text is white on the dark BgLight, and the dark primary text on the light
+            // theme's pale grey.
+            selTrigger.Setters.Add(new Setter(Control.ForegroundProperty, Br(IsLight ? Tool.TextPrimary : Colors.White)));
             itemStyle.Triggers.Add(selTrigger);
 
             cbo.ItemContainerStyle = itemStyle;

@@ -186,12 +186,9 @@ public static class DialogKit
         var grid = new FrameworkElementFactory(typeof(Grid));
         grid.SetValue(FrameworkElement.HeightProperty, 22.0);
 
-        var colDef1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        colDef1.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
-        var colDef2 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        colDef2.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-        grid.AppendChild(colDef1);
-        grid.AppendChild(colDef2);
+        // A ColumnDefinition is not a visual, so a factory can't add it: the grid adds its two
+        // columns itself once it is loaded.
+        grid.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(AddBoxAndLabelColumns));
 
         // Checkbox border
         var box = new FrameworkElementFactory(typeof(Border));
@@ -296,12 +293,9 @@ public static class DialogKit
     {
         var grid = new FrameworkElementFactory(typeof(Grid));
 
-        var colDef1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        colDef1.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
-        var colDef2 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        colDef2.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-        grid.AppendChild(colDef1);
-        grid.AppendChild(colDef2);
+        // A ColumnDefinition is not a visual, so a factory can't add it: the grid adds its two
+        // columns itself once it is loaded.
+        grid.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(AddBoxAndLabelColumns));
 
         // Radio border
         var outer = new FrameworkElementFactory(typeof(Border));
@@ -369,6 +363,17 @@ public static class DialogKit
         template.Triggers.Add(disabledTrigger);
 
         return template;
+    }
+
+    /// <summary>
+    /// Gives a checkbox or radio template's grid its fixed box column and its label column, once.
+    /// </summary>
+    private static void AddBoxAndLabelColumns(object sender, RoutedEventArgs e)
+    {
+        var grid = (Grid)sender;
+        if (grid.ColumnDefinitions.Count > 0) return;
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
     }
 
     public static TextBlock BuildSectionLabel(string text)
