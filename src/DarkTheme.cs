@@ -349,17 +349,17 @@ namespace SelleDex
 
             // The replaced template is a Grid with a ToggleButton, a content presenter drawn on
             // top, and the popup.
-            var toggle = new FrameworkElementFactory(typeof(Grid));
-            var toggleBorder = new FrameworkElementFactory(typeof(ToggleButton));
-            toggleBorder.SetValue(Control.BackgroundProperty, Br(Tool.BgMedium));
-            toggleBorder.SetValue(Control.ForegroundProperty, Br(Tool.TextPrimary));
-            toggleBorder.SetValue(Control.BorderBrushProperty, Br(Tool.Border));
-            toggleBorder.SetValue(Control.BorderThicknessProperty, new Thickness(1));
+            var grid = new FrameworkElementFactory(typeof(Grid));
+            var toggleButton = new FrameworkElementFactory(typeof(ToggleButton));
+            toggleButton.SetValue(Control.BackgroundProperty, Br(Tool.BgMedium));
+            toggleButton.SetValue(Control.ForegroundProperty, Br(Tool.TextPrimary));
+            toggleButton.SetValue(Control.BorderBrushProperty, Br(Tool.Border));
+            toggleButton.SetValue(Control.BorderThicknessProperty, new Thickness(1));
             // The two-way binding to the ComboBox itself (Source = cbo) lets a click on the toggle
             // open and close the dropdown.
-            toggleBorder.SetBinding(ToggleButton.IsCheckedProperty,
+            toggleButton.SetBinding(ToggleButton.IsCheckedProperty,
                 new System.Windows.Data.Binding("IsDropDownOpen") { Source = cbo, Mode = System.Windows.Data.BindingMode.TwoWay });
-            toggle.AppendChild(toggleBorder);
+            grid.AppendChild(toggleButton);
 
             var content = new FrameworkElementFactory(typeof(ContentPresenter));
             content.SetValue(ContentPresenter.ContentProperty,
@@ -372,7 +372,7 @@ namespace SelleDex
             // Clicks pass through the content to the ToggleButton underneath, so the whole box
             // opens the list.
             content.SetValue(UIElement.IsHitTestVisibleProperty, false);
-            toggle.AppendChild(content);
+            grid.AppendChild(content);
 
             var popup = new FrameworkElementFactory(typeof(Popup));
             popup.SetValue(Popup.PlacementProperty, PlacementMode.Bottom);
@@ -392,15 +392,15 @@ namespace SelleDex
             var itemsPresenter = new FrameworkElementFactory(typeof(ItemsPresenter));
             // Long lists scroll inside the popup once they pass 300 device-independent pixels in
             // height.
-            scrollViewer.SetValue(FrameworkElement.MaxHeightProperty, (double)300);
+            scrollViewer.SetValue(FrameworkElement.MaxHeightProperty, 300.0);
             scrollViewer.AppendChild(itemsPresenter);
 
             popupBorder.AppendChild(scrollViewer);
             popup.AppendChild(popupBorder);
 
-            toggle.AppendChild(popup);
+            grid.AppendChild(popup);
 
-            comboTemplate.VisualTree = toggle;
+            comboTemplate.VisualTree = grid;
             cbo.Template = comboTemplate;
         }
     }
