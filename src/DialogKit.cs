@@ -87,13 +87,13 @@ public static class DialogKit
     private static ControlTemplate BuildButtonTemplate(ButtonRole role, Brush accentBrush, Brush accentSoftBrush)
     {
         // Focus ring + inner content border
-        var fRing = new FrameworkElementFactory(typeof(Border));
-        fRing.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
-        fRing.SetValue(Border.PaddingProperty, new Thickness(0));
-        fRing.SetValue(Border.BackgroundProperty, Brushes.Transparent);
-        fRing.SetValue(Border.BorderThicknessProperty, new Thickness(2));
-        fRing.SetValue(Border.BorderBrushProperty, Brushes.Transparent);
-        fRing.Name = "FocusRing";
+        var focusRing = new FrameworkElementFactory(typeof(Border));
+        focusRing.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
+        focusRing.SetValue(Border.PaddingProperty, new Thickness(0));
+        focusRing.SetValue(Border.BackgroundProperty, Brushes.Transparent);
+        focusRing.SetValue(Border.BorderThicknessProperty, new Thickness(2));
+        focusRing.SetValue(Border.BorderBrushProperty, Brushes.Transparent);
+        focusRing.Name = "FocusRing";
 
         var inner = new FrameworkElementFactory(typeof(Border));
         inner.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
@@ -108,11 +108,11 @@ public static class DialogKit
         presenter.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
 
         inner.AppendChild(presenter);
-        fRing.AppendChild(inner);
+        focusRing.AppendChild(inner);
 
         var template = new ControlTemplate(typeof(Button))
         {
-            VisualTree = fRing
+            VisualTree = focusRing
         };
 
         // Hover trigger
@@ -161,7 +161,7 @@ public static class DialogKit
 
     public static CheckBox BuildCheckBox(string label, bool isChecked = false)
     {
-        var cb = new CheckBox
+        return new CheckBox
         {
             Content = label,
             IsChecked = isChecked,
@@ -174,7 +174,6 @@ public static class DialogKit
             FocusVisualStyle = null,
             Template = BuildCheckBoxTemplate()
         };
-        return cb;
     }
 
     /// <summary>
@@ -272,7 +271,7 @@ public static class DialogKit
     /// </summary>
     public static RadioButton BuildRadioButton(string label, string groupName, bool isChecked = false)
     {
-        var rb = new RadioButton
+        return new RadioButton
         {
             Content = label,
             GroupName = groupName,
@@ -286,7 +285,6 @@ public static class DialogKit
             FocusVisualStyle = null,
             Template = BuildRadioTemplate()
         };
-        return rb;
     }
 
     private static ControlTemplate BuildRadioTemplate()
