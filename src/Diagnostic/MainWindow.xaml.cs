@@ -206,15 +206,15 @@ namespace SelleDex.Diagnostic
             await Task.Delay(100);
 
             // Process
-            var acad = Process.GetProcessesByName("acad").Length;
+            var acadCount = Process.GetProcessesByName("acad").Length;
             // Stored for the fix routines that refuse to move or delete bundles while AutoCAD
             // runs.
-            _autocadRunning = acad > 0;
+            _autocadRunning = acadCount > 0;
             if (_autocadRunning)
             {
                 UpdateCheck("process", "AutoCAD est ouvert — il doit être fermé avant la réparation", CheckStatus.Warn);
                 panelAcadAlert.Visibility = Visibility.Visible;
-                txtAcadAlert.Text = $"AutoCAD ({acad} processus) doit être fermé avant que les réparations puissent s\'appliquer.";
+                txtAcadAlert.Text = $"AutoCAD ({acadCount} processus) doit être fermé avant que les réparations puissent s\'appliquer.";
             }
             else
                 UpdateCheck("process", "AutoCAD est fermé — prêt pour la réparation", CheckStatus.Ok);
@@ -261,9 +261,9 @@ namespace SelleDex.Diagnostic
                     }
                     // Fallback when the registry gives nothing: the default install folder for
                     // that year, checked only if the registry loop did not already add the year.
-                    var paAca = $@"C:\Program Files\Autodesk\AutoCAD {year}\acad.exe";
-                    if (!list.Any(a => a.year == year) && File.Exists(paAca))
-                        list.Add(new AutocadInfo { year = year, release = rel, installPath = Path.GetDirectoryName(paAca) ?? "" });
+                    var defaultExe = $@"C:\Program Files\Autodesk\AutoCAD {year}\acad.exe";
+                    if (!list.Any(a => a.year == year) && File.Exists(defaultExe))
+                        list.Add(new AutocadInfo { year = year, release = rel, installPath = Path.GetDirectoryName(defaultExe) ?? "" });
                 }
                 catch { }
             }
@@ -781,8 +781,7 @@ namespace SelleDex.Diagnostic
 
             if (toElevate.Count > 0)
             {
-                var summary = DeleteDirsElevatedBatch(toElevate);
-                removed += summary.removed;
+                removed += DeleteDirsElevatedBatch(toElevate).removed;
             }
 
             if (removed > 0) yield return $"Bundles dupliqués supprimés : {removed} copie(s)";
@@ -895,7 +894,7 @@ namespace SelleDex.Diagnostic
                     try
                     {
                         if (Directory.Exists(b.path)) Directory.Delete(b.path!, recursive: true);
-                        if (!Directory.Exists(b.path!)) { if (!needsAdmin) removed++; else removed++; continue; }
+                        if (!Directory.Exists(b.path!)) { removed++; continue; }
                         if (needsAdmin) leftover.Add(b.path!);
                     }
                     catch
@@ -908,8 +907,7 @@ namespace SelleDex.Diagnostic
             int elevatedRemoved = 0;
             if (leftover.Count > 0)
             {
-                var summary = DeleteDirsElevatedBatch(leftover);
-                elevatedRemoved = summary.removed;
+                elevatedRemoved = DeleteDirsElevatedBatch(leftover).removed;
             }
 
             int totalRemoved = removed + elevatedRemoved;
